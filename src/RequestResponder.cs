@@ -186,39 +186,49 @@ namespace ThinkKeyboardPlugin
                         // "00:05:00" ends the watch after five minutes.
                         CancellationTokenSource cancellationTokenSource = new System.Threading.CancellationTokenSource(totalTime);
                         WaitHandle[] handles = new WaitHandle[] { cancellationToken.WaitHandle, statusChangeHandle, cancellationTokenSource.Token.WaitHandle };
-                        while (true)
+                        try
                         {
-                            //wait for 1 min
-                            int i = WaitHandle.WaitAny(handles, 60000);
-                            if (i == 0)
+                            while (true)
                             {
-                                // Broker cancellation goes to the catch, so the final reply is an
-                                // empty completed response.
-                                throw new Exception();
-                            }
-                            else if (i == 1)
-                            {
-                                brokerResponseTask.ContractResponse = CreateGetContractResponse(new SettingList()
+                                //wait for 1 min
+                                int i = WaitHandle.WaitAny(handles, 60000);
+                                if (i == 0)
                                 {
-                                    Items = new System.Collections.Generic.List<Setting>() { GetKeyboardBLStatusSetting() }
-                                });
-                                brokerResponseTask.IsComplete = false;
-                                brokerResponseTask.PercentageComplete = 0;
-
-                                // Each change is sent as an incomplete intermediate response
-                                // holding only the status. If the callback returns false, the loop
-                                // ends through the catch.
-                                if (intermediateResponseFunction.Invoke(Serializer.Serialize<BrokerResponseTask>(brokerResponseTask)))
-                                {
-                                    continue;
+                                    // Broker cancellation goes to the catch, so the final reply is an
+                                    // empty completed response.
+                                    throw new Exception();
                                 }
+                                else if (i == 1)
+                                {
+                                    brokerResponseTask.ContractResponse = CreateGetContractResponse(new SettingList()
+                                    {
+                                        Items = new System.Collections.Generic.List<Setting>() { GetKeyboardBLStatusSetting() }
+                                    });
+                                    brokerResponseTask.IsComplete = false;
+                                    brokerResponseTask.PercentageComplete = 0;
 
-                                throw new Exception();
+                                    // Each change is sent as an incomplete intermediate response
+                                    // holding only the status. If the callback returns false, the loop
+                                    // ends through the catch.
+                                    if (intermediateResponseFunction.Invoke(Serializer.Serialize<BrokerResponseTask>(brokerResponseTask)))
+                                    {
+                                        continue;
+                                    }
+
+                                    throw new Exception();
+                                }
+                                else if (i == 2 || i == 258)
+                                {
+                                    break;
+                                }
                             }
-                            else if (i == 2 || i == 258)
-                            {
-                                break;
-                            }
+                        }
+                        finally
+                        {
+                            // The monitor stops and both handles are released however the watch ends.
+                            keyboard.StopBackgroundMonitor();
+                            statusChangeHandle.Dispose();
+                            cancellationTokenSource.Dispose();
                         }
 
                         brokerResponseTask.ContractResponse = CreateGetContractResponse(new SettingList()
@@ -227,10 +237,6 @@ namespace ThinkKeyboardPlugin
                         });
                         brokerResponseTask.IsComplete = true;
                         brokerResponseTask.PercentageComplete = 100;
-
-                        // Only reached on the normal exit. An exception inside the loop leaves
-                        // this method without stopping the monitor.
-                        keyboard.StopBackgroundMonitor();
                     }
                     else
                     {

@@ -140,6 +140,16 @@ namespace ThinkKeyboardPlugin.Tests
             SetStatus("Level_2");
             AssertEmptyCompleted(await refused);
             Assert.Equal(1, intermediates);
+
+            // The ended watches left no monitor running, so this change reaches no later watch.
+            SetStatus("Level_1");
+            int stale = 0;
+            Watch("00:00:01", response =>
+            {
+                stale++;
+                return true;
+            });
+            Assert.Equal(0, stale);
         }
 
         private static void AssertEmptyCompleted(BrokerResponseTask task)
