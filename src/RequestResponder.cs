@@ -217,7 +217,7 @@ namespace ThinkKeyboardPlugin
 
                                     throw new Exception();
                                 }
-                                else if (i == 2 || i == 258)
+                                else if (i == 2 || i == WaitHandle.WaitTimeout)
                                 {
                                     break;
                                 }
