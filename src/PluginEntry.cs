@@ -66,9 +66,7 @@ namespace ThinkKeyboardPlugin
 
         public string HandleEvent(string eventReaction)
         {
-            string response = null;
-            response = _pluginEntryWrapper.HandleEvent(eventReaction);
-            return response;
+            return _pluginEntryWrapper.HandleEvent(eventReaction);
         }
 
         /// <summary>
@@ -91,9 +89,7 @@ namespace ThinkKeyboardPlugin
         {
             // The wrapper is shared by all registered commands, so cancelEvent and
             // responseFunction reach whichever handler the command name selects.
-            string response = null;
-            response = _pluginEntryWrapper.HandleAppRequest(contractRequestXml, responseFunction, cancelEvent);
-            return response;
+            return _pluginEntryWrapper.HandleAppRequest(contractRequestXml, responseFunction, cancelEvent);
         }
         #endregion public methods
     }
