@@ -281,9 +281,7 @@ namespace ThinkKeyboardPlugin
             ErrorCodeType ErrorCode = (ErrorCodeType)keyboard.GetKeyboardBackLightLevel(ref backlightLevel);
             // The raw level is shown as a BacklightMaxLevelType name. A number with no matching
             // member is written as its digits.
-            var IsKeyboardLightWorking = ((BacklightMaxLevelType)backlightLevel).ToString();
-
-            setting.value = IsKeyboardLightWorking;
+            setting.value = ((BacklightMaxLevelType)backlightLevel).ToString();
             setting.errorCode = ErrorCode.ToString();
             // enabled is true only when the device read succeeds.
             if (ErrorCode != ErrorCodeType.Success)
@@ -304,12 +302,12 @@ namespace ThinkKeyboardPlugin
             setting.key = KeyboardContractConstants.Get.ValueKeyboardBacklightStatus;
 
             DBA.KeyboardControl keyboard = new DBA.KeyboardControl();
-            int backlightLevel = 0;
-            ErrorCodeType ErrorCode = (ErrorCodeType)keyboard.GetKeyboardBackLightStatus(ref backlightLevel);
+            int backlightStatus = 0;
+            ErrorCodeType ErrorCode = (ErrorCodeType)keyboard.GetKeyboardBackLightStatus(ref backlightStatus);
 
             // The status is written as a BacklightLevelType name, which matches the names
             // HandleSetCommand parses.
-            setting.value = ((BacklightLevelType)backlightLevel).ToString();
+            setting.value = ((BacklightLevelType)backlightStatus).ToString();
             setting.errorCode = ErrorCode.ToString();
 
             // Status settings are always reported with enabled false, whatever the read result.
